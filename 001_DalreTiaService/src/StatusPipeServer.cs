@@ -56,22 +56,22 @@ public sealed class StatusPipeServer : BackgroundService {
             correlationId = request.CorrelationId;
             response = request.Command switch {
                 ServiceCommand.GetStatus => new ServiceResponse(request.CorrelationId, true, Status: state.Get()),
-                ServiceCommand.GetSetup => new ServiceResponse(request.CorrelationId, true,
-                        Setup: await setup.GetOptionsAsync(cancellationToken)),
+                ServiceCommand.GetSetupOptions => new ServiceResponse(request.CorrelationId, true,
+                        SetupOptions: await setup.GetOptionsAsync(cancellationToken)),
                 ServiceCommand.SaveSetup when request.Setup != null => await SaveAsync(pipe, request, cancellationToken),
-                ServiceCommand.RunNow => new ServiceResponse(request.CorrelationId, true,
+                ServiceCommand.StartBackup => new ServiceResponse(request.CorrelationId, true,
                     Status: await backup.RunNowAsync(cancellationToken)),
                 ServiceCommand.CancelBackup => new ServiceResponse(request.CorrelationId, true,
                     Status: backup.CancelActiveBackup()),
-                ServiceCommand.PauseBackup => new ServiceResponse(request.CorrelationId, true,
+                ServiceCommand.PauseAutomaticBackup => new ServiceResponse(request.CorrelationId, true,
                     Status: await backup.SetPausedAsync(true, cancellationToken)),
-                ServiceCommand.ResumeBackup => new ServiceResponse(request.CorrelationId, true,
+                ServiceCommand.ResumeAutomaticBackup => new ServiceResponse(request.CorrelationId, true,
                     Status: await backup.SetPausedAsync(false, cancellationToken)),
                 ServiceCommand.AddSourceFolder when !string.IsNullOrWhiteSpace(request.SourcePath) =>
                     await AddSourceFolderAsync(pipe, request, cancellationToken),
-                ServiceCommand.GetBackupHistory => new ServiceResponse(request.CorrelationId, true,
-                    BackupHistory: await backup.GetHistoryAsync(cancellationToken)),
-                ServiceCommand.GetBackupDetails when request.BackupId is { } backupId =>
+                ServiceCommand.GetHistory => new ServiceResponse(request.CorrelationId, true,
+                    History: await backup.GetHistoryAsync(cancellationToken)),
+                ServiceCommand.GetHistoryDetails when request.BackupId is { } backupId =>
                     new ServiceResponse(request.CorrelationId, true,
                         HistoryDetails: await backup.GetHistoryDetailsAsync(backupId, cancellationToken)),
                 ServiceCommand.GetUpdateStatus => new ServiceResponse(request.CorrelationId, true,
@@ -125,6 +125,10 @@ public sealed class StatusPipeServer : BackgroundService {
         _ = Directory.EnumerateFileSystemEntries(setup.DestinationRootPath).Take(1).ToArray();
     }
     private static NamedPipeServerStream CreatePipe() {
+        // Pipe ACLs exist only on Windows; elsewhere the pipe is a Unix socket with the same settings.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream("RENRIDOR.BackupApp.Service", PipeDirection.InOut, 4,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough, 8192, 8192);
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.NetworkSid, null),

@@ -58,7 +58,7 @@ public static class ApplicationPackageMatcher
         if (matches.Length == 0 || (matches.Length > 1 && matches[0].Score - matches[1].Score < 8))
             return null;
 
-        return new(matches[0].Id, matches[0].Score == 100 ? ApplicationMatchConfidence.HighlyLikely : ApplicationMatchConfidence.MediumConfidence, matches[0].Score);
+        return new(matches[0].Id, matches[0].Score == 100 ? ApplicationMatchConfidence.Exact : ApplicationMatchConfidence.Likely, matches[0].Score);
     }
 
     public static int Score(string displayName, string packageId)

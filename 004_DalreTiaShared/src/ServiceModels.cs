@@ -17,8 +17,7 @@ public sealed record ServiceRequest(
     string? SourcePath = null);
 
 /// <summary>
-/// Members with defaults were placed last so positional construction stays valid without them. Note
-/// notifications default to enabled here but disabled in setup.
+/// Members with defaults were placed last so positional construction stays valid without them.
 /// </summary>
 public sealed record ServiceStatus(
     string State,

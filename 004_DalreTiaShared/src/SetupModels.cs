@@ -27,9 +27,8 @@ public sealed record DestinationOption(
     {
         get
         {
-            // The root-path match ignores case, and only a label that is non-blank after this
-            // check gets trimmed; a label padded with spaces around the root path still shows.
-            var name = string.IsNullOrWhiteSpace(DisplayName) || DisplayName.Equals(RootPath, System.StringComparison.OrdinalIgnoreCase)
+            // The root-path match ignores case.
+            var name = string.IsNullOrWhiteSpace(DisplayName) || DisplayName.Trim().Equals(RootPath, System.StringComparison.OrdinalIgnoreCase)
                 ? "Unnamed drive"
                 : DisplayName.Trim();
             // Binary units: 1024^4 bytes and above shows as TB with one optional decimal, so
