@@ -86,7 +86,7 @@ public sealed partial class BackupRunner : IBackupRunner
     {
         // Nothing is copied, so bytesCopied is zero. Every entry counts as a warning for a
         // suspicious run and as an error for an incomplete one.
-        var manifest = CreateManifest(request, backupId, startedUtc, status, entries, 0, status == BackupJobStatus.Suspicious ? entries.Count : 0, status == BackupJobStatus.Incomplete ? entries.Count : 0, scan.Authoritative, unusual);
+        var manifest = CreateManifest(request, backupId, startedUtc, status, entries, 0, status == BackupJobStatus.NeedsReview ? entries.Count : 0, status == BackupJobStatus.Failed ? entries.Count : 0, scan.Authoritative, unusual);
         var manifestPath = await WriteManifestAsync(layout, manifest, cancellationToken);
         await _stateStore.RecordJobAsync(manifest, manifestPath, cancellationToken);
         return Result(manifest, manifestPath, true, message);
@@ -103,7 +103,7 @@ public sealed partial class BackupRunner : IBackupRunner
             baseline.TryGetValue(key, out var previous);
             // A file counts as unchanged when the length matches and the write times differ by
             // under one second. A content change that keeps both is caught later only by hashing.
-            var change = previous is null ? FileChangeKind.Created : Same(previous, file.Fingerprint) ? FileChangeKind.Unchanged : FileChangeKind.Copied;
+            var change = previous is null ? FileChangeKind.Added : Same(previous, file.Fingerprint) ? FileChangeKind.Unchanged : FileChangeKind.Changed;
             plan.Add(new PlanItem(file.Source, file.RelativePath, key, layout.CurrentPath(file.Source, file.RelativePath), file, previous, change));
         }
         // Deletions are planned only for enabled sources. Baseline keys belonging to disabled or
@@ -132,7 +132,7 @@ public sealed partial class BackupRunner : IBackupRunner
                 if (item.Baseline is not null)
                     conflicts.Add(Entry(item, error: "The managed current copy is unexpectedly missing.", change: FileChangeKind.Conflict));
             }
-            else if (item.Change == FileChangeKind.Created)
+            else if (item.Change == FileChangeKind.Added)
                 conflicts.Add(Entry(item, error: "An unmanaged file already occupies the destination path.", change: FileChangeKind.Conflict));
             else
             {
@@ -171,11 +171,11 @@ public sealed partial class BackupRunner : IBackupRunner
             // reports it instead of the file being silently kept.
             try { sourceHash = await FileVerification.HashAsync(item.Scanned.FullPath, cancellationToken); }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-            { checkedPlan.Add(item with { Change = FileChangeKind.Copied }); continue; }
+            { checkedPlan.Add(item with { Change = FileChangeKind.Changed }); continue; }
             var scanned = item.Scanned with { Fingerprint = item.Scanned.Fingerprint with { Sha256 = sourceHash } };
             if (item.Baseline.Sha256 is not null)
             {
-                checkedPlan.Add(item with { Scanned = scanned, Change = string.Equals(sourceHash, item.Baseline.Sha256, StringComparison.OrdinalIgnoreCase) ? FileChangeKind.Unchanged : FileChangeKind.Copied });
+                checkedPlan.Add(item with { Scanned = scanned, Change = string.Equals(sourceHash, item.Baseline.Sha256, StringComparison.OrdinalIgnoreCase) ? FileChangeKind.Unchanged : FileChangeKind.Changed });
             }
             else
             {
@@ -184,14 +184,14 @@ public sealed partial class BackupRunner : IBackupRunner
                 string destinationHash;
                 try { destinationHash = await FileVerification.HashAsync(item.CurrentPath, cancellationToken); }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-                { checkedPlan.Add(item with { Scanned = scanned, Change = FileChangeKind.Copied }); continue; }
+                { checkedPlan.Add(item with { Scanned = scanned, Change = FileChangeKind.Changed }); continue; }
                 // The destination hash is written into the baseline so later steps have a stored
                 // value to compare against.
                 checkedPlan.Add(item with
                 {
                     Scanned = scanned,
                     Baseline = item.Baseline with { Sha256 = destinationHash },
-                    Change = string.Equals(sourceHash, destinationHash, StringComparison.OrdinalIgnoreCase) ? FileChangeKind.Unchanged : FileChangeKind.Copied,
+                    Change = string.Equals(sourceHash, destinationHash, StringComparison.OrdinalIgnoreCase) ? FileChangeKind.Unchanged : FileChangeKind.Changed,
                     DestinationContentValidated = true
                 });
             }
@@ -217,8 +217,8 @@ public sealed partial class BackupRunner : IBackupRunner
     private static long EstimateRequiredBytes(IEnumerable<PlanItem> plan)
         => plan.Sum(static item => item.Change switch
         {
-            FileChangeKind.Created => item.Scanned!.Fingerprint.Length,
-            FileChangeKind.Copied => checked(item.Scanned!.Fingerprint.Length + (item.Baseline?.Length ?? 0)),
+            FileChangeKind.Added => item.Scanned!.Fingerprint.Length,
+            FileChangeKind.Changed => checked(item.Scanned!.Fingerprint.Length + (item.Baseline?.Length ?? 0)),
             FileChangeKind.Deleted => item.Baseline?.Length ?? 0,
             _ => 0
         });
@@ -234,11 +234,11 @@ public sealed partial class BackupRunner : IBackupRunner
             {
                 // A staged creation whose staging file is gone has already been moved into place,
                 // so the current file is removed.
-                if (operation.Change == FileChangeKind.Created && operation.State >= JournalOperationState.Staged && operation.StagingPath is not null && !File.Exists(operation.StagingPath))
+                if (operation.Change == FileChangeKind.Added && operation.State >= JournalOperationState.Staged && operation.StagingPath is not null && !File.Exists(operation.StagingPath))
                 {
                     DeleteIfExists(operation.CurrentPath);
                 }
-                else if (operation.Change == FileChangeKind.Copied && operation.VersionPath is not null && File.Exists(operation.VersionPath))
+                else if (operation.Change == FileChangeKind.Changed && operation.VersionPath is not null && File.Exists(operation.VersionPath))
                 {
                     // The current file is replaced by the archived previous version, which
                     // restores the state before the copy.
@@ -246,7 +246,7 @@ public sealed partial class BackupRunner : IBackupRunner
                     Directory.CreateDirectory(Path.GetDirectoryName(operation.CurrentPath)!);
                     File.Move(operation.VersionPath, operation.CurrentPath);
                 }
-                else if (operation.Change == FileChangeKind.Copied && operation.State >= JournalOperationState.Archived)
+                else if (operation.Change == FileChangeKind.Changed && operation.State >= JournalOperationState.OldVersionPreserved)
                 {
                     // The destination may already contain a file with this name.
                     // Never delete or overwrite anything unless recovery has a previous version.
@@ -257,7 +257,7 @@ public sealed partial class BackupRunner : IBackupRunner
                     Directory.CreateDirectory(Path.GetDirectoryName(operation.CurrentPath)!);
                     File.Move(operation.VersionPath, operation.CurrentPath);
                 }
-                else if (operation.Change == FileChangeKind.Deleted && operation.State >= JournalOperationState.Committed)
+                else if (operation.Change == FileChangeKind.Deleted && operation.State >= JournalOperationState.Published)
                 {
                     // Never invent an empty replacement path when no archived copy exists.
                     safe = false;
@@ -368,8 +368,8 @@ public sealed partial class BackupRunner : IBackupRunner
         manifest.Status,
         manifestPath,
         manifest.BytesCopied,
-        manifest.Entries.Count(static entry => entry.Change == FileChangeKind.Created),
-        manifest.Entries.Count(static entry => entry.Change == FileChangeKind.Copied),
+        manifest.Entries.Count(static entry => entry.Change == FileChangeKind.Added),
+        manifest.Entries.Count(static entry => entry.Change == FileChangeKind.Changed),
         manifest.Entries.Count(static entry => entry.Change == FileChangeKind.Deleted),
         manifest.WarningCount,
         manifest.ErrorCount,
@@ -378,7 +378,7 @@ public sealed partial class BackupRunner : IBackupRunner
 
     private sealed record PlanItem(BackupSource Source, string RelativePath, string IndexKey, string CurrentPath, ScannedFile? Scanned, FileFingerprint? Baseline, FileChangeKind Change, bool DestinationContentValidated = false);
 
-    private JournalOperation NewOperation(PlanItem item) => new(Guid.NewGuid(), item.Source.Id, item.RelativePath, item.Change, JournalOperationState.Attempting, null, item.CurrentPath, null, _clock.UtcNow);
+    private JournalOperation NewOperation(PlanItem item) => new(Guid.NewGuid(), item.Source.Id, item.RelativePath, item.Change, JournalOperationState.Planned, null, item.CurrentPath, null, _clock.UtcNow);
 
     /// <summary>
     /// This overwrites the latest journal operation in place. The list must not be empty.

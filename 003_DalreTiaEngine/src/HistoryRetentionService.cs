@@ -65,7 +65,7 @@ internal sealed class HistoryRetentionService
                 ?? throw new InvalidDataException("A backup manifest is empty; retention was stopped.");
             if (manifest.MachineId != request.MachineId || manifest.DestinationId != request.Marker.DestinationId)
                 throw new InvalidDataException("A backup manifest has an unexpected identity; retention was stopped.");
-            if (manifest.Status is BackupJobStatus.Succeeded or BackupJobStatus.PartiallyVerified)
+            if (manifest.Status is BackupJobStatus.Completed or BackupJobStatus.CompletedWithWarnings)
             {
                 foreach (var entry in manifest.Entries.Where(entry => entry.VersionId is not null))
                 {

@@ -12,5 +12,5 @@ public sealed class MetadataChangeDetector : IChangeDetector
         => previous is null ? FileChangeKind.Added
          : previous.Length == current.Length &&
            Math.Abs((previous.LastWriteUtc - current.LastWriteUtc).TotalSeconds) < 1
-            ? FileChangeKind.Unchanged : FileChangeKind.Modified;
+            ? FileChangeKind.Unchanged : FileChangeKind.Changed;
 }

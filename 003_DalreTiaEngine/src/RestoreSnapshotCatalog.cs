@@ -196,7 +196,7 @@ public sealed partial class RestoreSnapshotCatalog
                         JsonOptions,
                         cancellationToken)
                     ?? throw new InvalidDataException("A backup date record is empty.");
-                if (manifest.Status is BackupJobStatus.Completed or BackupJobStatus.CompletedWithErrors
+                if (manifest.Status is BackupJobStatus.Completed or BackupJobStatus.CompletedWithWarnings
                     && manifest.CompletedUtc.HasValue)
                 {
                     manifests.Add(manifest);
