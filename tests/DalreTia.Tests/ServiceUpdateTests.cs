@@ -15,10 +15,10 @@ public sealed class ServiceUpdateTests
         using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
         server.Start();
         var serving = ServeAsync(server);
-        var installerLog = Path.Combine(bed.Root, "installer.log");
-        var installer = Path.Combine(bed.Root, "msiexec");
-        File.WriteAllText(installer, $"#!/bin/sh\necho \"$@\" > '{installerLog}'\n");
-        File.SetUnixFileMode(installer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // The stand-in for Windows Installer records the package it was asked to install.
+        var installer = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "msiexec"));
+        var installerLog = Path.Combine(bed.Root, "msiexec.log");
+        Environment.SetEnvironmentVariable("MSIEXEC_STUB_LOG", installerLog);
         await bed.StartAsync("--Updates:ManifestAddress", $"http://127.0.0.1:{port}/version.json",
             "--Updates:InstallerAddress", $"http://127.0.0.1:{port}/setup.msi", "--Updates:InstallerCommand", installer);
         Assert.Equal("Not checked yet.", (await bed.SendAsync(ServiceCommand.GetUpdateStatus)).UpdateStatus!.Message);
@@ -29,8 +29,13 @@ public sealed class ServiceUpdateTests
         Assert.Equal("Installing", (await bed.SendAsync(ServiceCommand.InstallUpdate)).UpdateStatus!.State);
         var downloaded = Path.Combine(bed.Root, "data", "updates", "setup.msi");
         Assert.Equal("installer bytes", File.ReadAllText(downloaded));
-        for (var attempt = 0; attempt < 100 && !File.Exists(installerLog); attempt++) await Task.Delay(50);
-        Assert.Equal($"/i {downloaded} /quiet /norestart", File.ReadAllText(installerLog).Trim());
+        var recorded = "";
+        for (var attempt = 0; attempt < 100 && !recorded.EndsWith('\n'); attempt++)
+        {
+            await Task.Delay(50);
+            recorded = File.Exists(installerLog) ? File.ReadAllText(installerLog) : "";
+        }
+        Assert.Contains($"installed {downloaded} (15 bytes)", recorded);
         Assert.Equal("Installing", (await bed.SendAsync(ServiceCommand.GetUpdateStatus)).UpdateStatus!.State);
 
         server.Stop();
