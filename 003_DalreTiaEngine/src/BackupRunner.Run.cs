@@ -18,6 +18,13 @@ public sealed partial class BackupRunner
         var journalPath = layout.JournalPath(backupId);
         var operations = new List<JournalOperation>();
         ScanResult? scan = null;
+        // Each state change is journalled before the next step touches the drive.
+        async Task<JournalOperation> AdvanceAsync(JournalOperation operation, JournalOperationState state)
+        {
+            ReplaceLast(operations, operation = operation with { State = state, UpdatedUtc = _clock.UtcNow });
+            await WriteJournalAsync(journalPath, backupId, operations, cancellationToken);
+            return operation;
+        }
         progress?.Report(new BackupProgress(0, "Preparing", "Preparing the backup drive."));
         CreateLayout(layout);
         using var destinationLock = AcquireDestinationFileLock(layout);
@@ -80,14 +87,14 @@ public sealed partial class BackupRunner
                     if (item.Change != FileChangeKind.Deleted)
                     {
                         var scanned = item.Scanned!;
-                        var reused = await ResumableFileCopy.CopyWithRetriesAsync(scanned.FullPath, layout.ResumePath(item.Source, item.RelativePath, scanned.Fingerprint), request.Profile.MaximumCopyRetries, cancellationToken);
+                        var resumePath = layout.ResumePath(item.Source, item.RelativePath, scanned.Fingerprint);
+                        var reused = await ResumableFileCopy.CopyWithRetriesAsync(scanned.FullPath, resumePath, request.Profile.MaximumCopyRetries, cancellationToken);
                         bytesCopied += scanned.Fingerprint.Length - reused;
                         Directory.CreateDirectory(layout.StagingRoot(backupId));
-                        File.Move(layout.ResumePath(item.Source, item.RelativePath, scanned.Fingerprint), operation.StagingPath);
+                        File.Move(resumePath, operation.StagingPath);
                         // The copy keeps the source's write time, which later runs compare against.
                         File.SetLastWriteTimeUtc(operation.StagingPath, scanned.Fingerprint.LastWriteUtc.UtcDateTime);
-                        ReplaceLast(operations, operation = operation with { State = JournalOperationState.Staged, UpdatedUtc = _clock.UtcNow });
-                        await WriteJournalAsync(journalPath, backupId, operations, cancellationToken);
+                        operation = await AdvanceAsync(operation, JournalOperationState.Staged);
                         if (request.Profile.VerificationMode != VerificationMode.Fast)
                         {
                             step = "Verify";
@@ -101,24 +108,21 @@ public sealed partial class BackupRunner
                         step = "Preserve";
                         Directory.CreateDirectory(Path.GetDirectoryName(operation.VersionPath)!);
                         File.Move(item.CurrentPath, operation.VersionPath);
-                        ReplaceLast(operations, operation = operation with { State = JournalOperationState.OldVersionPreserved, UpdatedUtc = _clock.UtcNow });
-                        await WriteJournalAsync(journalPath, backupId, operations, cancellationToken);
+                        operation = await AdvanceAsync(operation, JournalOperationState.OldVersionPreserved);
                     }
                     if (item.Change != FileChangeKind.Deleted)
                     {
                         step = "Publish";
                         Directory.CreateDirectory(Path.GetDirectoryName(item.CurrentPath)!);
                         File.Move(operation.StagingPath, item.CurrentPath);
-                        ReplaceLast(operations, operation = operation with { State = JournalOperationState.Published, UpdatedUtc = _clock.UtcNow });
-                        await WriteJournalAsync(journalPath, backupId, operations, cancellationToken);
+                        operation = await AdvanceAsync(operation, JournalOperationState.Published);
                         index[item.IndexKey] = item.Scanned!.Fingerprint with { Sha256 = hash ?? item.Scanned.Fingerprint.Sha256 };
                     }
                     else
                     {
                         index.Remove(item.IndexKey);
                     }
-                    ReplaceLast(operations, operation with { State = JournalOperationState.Completed, UpdatedUtc = _clock.UtcNow });
-                    await WriteJournalAsync(journalPath, backupId, operations, cancellationToken);
+                    await AdvanceAsync(operation, JournalOperationState.Completed);
                     entries.Add(Entry(item, hash, item.Change == FileChangeKind.Added ? null : versionId.ToString("N")));
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
