@@ -148,17 +148,20 @@ public sealed class BackupCoordinator : BackgroundService {
     private async Task RunAsync(BackupRunRequest request, CancellationTokenSource cancellation) {
         BackupRunResult? result = null;
         var message = "";
+        var outcome = BackupJobStatus.Failed;
         try {
             result = await runner.RunAsync(request, cancellation.Token, new Progress<BackupProgress>(progress =>
                 state.Update(status => status.IsBusy ? status with { ProgressPercent = progress.Percent, Message = progress.Message } : status)));
-            message = result.Message;
+            (outcome, message) = (result.Status, result.Message);
+        } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) {
+            // Cancelled while the snapshots were being made, before the backup wrote anything.
+            (outcome, message) = (BackupJobStatus.Cancelled, "The backup was cancelled before anything was copied.");
         } catch (Exception exception) {
             logger.LogError(exception, "The backup failed");
             message = exception.Message;
         }
         lock (runGate) activeRun = null;
         cancellation.Dispose();
-        var outcome = result?.Status ?? BackupJobStatus.Failed;
         var headline = outcome switch {
             BackupJobStatus.Completed => "Backup complete",
             BackupJobStatus.CompletedWithWarnings => "Backup finished with warnings",
@@ -172,7 +175,7 @@ public sealed class BackupCoordinator : BackgroundService {
             State = outcome.ToString(), Headline = headline, Message = message, IsBusy = false, SafeToDisconnect = safe,
             ProgressPercent = outcome == BackupJobStatus.Completed ? 100 : current.ProgressPercent, LastRunUtc = now,
             LastBackupFinishedUtc = now, LastBackupOutcome = outcome.ToString(), LastBackupSafeToDisconnect = safe,
-            LastWarningCount = result?.WarningCount ?? 0, LastErrorCount = result?.ErrorCount ?? 1,
+            LastWarningCount = result?.WarningCount ?? 0, LastErrorCount = result?.ErrorCount ?? (outcome == BackupJobStatus.Failed ? 1 : 0),
             LastCompleteSuccessUtc = outcome == BackupJobStatus.Completed ? now : current.LastCompleteSuccessUtc
         });
         if (status.WindowsNotificationsEnabled) {

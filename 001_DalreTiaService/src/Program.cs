@@ -23,6 +23,7 @@ public static class Program {
         services.AddSingleton<IClock, SystemClock>();
         services.AddSingleton(new SqliteBackupStateStore(Path.Combine(dataDirectory, "state.db")));
         services.AddSingleton<IBackupStateStore>(provider => provider.GetRequiredService<SqliteBackupStateStore>());
+        services.AddSingleton<ISnapshotProvider>(_ => new CopySnapshotProvider(Path.Combine(dataDirectory, "snapshots")));
         services.AddSingleton<BackupRunner>();
         services.AddSingleton<BackupChangeProbe>();
         services.AddSingleton<IBackupTriggerEvaluator, BackupTriggerEvaluator>();
