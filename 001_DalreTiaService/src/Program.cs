@@ -37,6 +37,7 @@ public static class Program {
         services.AddSingleton<BackupCoordinator>();
         services.AddHostedService(provider => provider.GetRequiredService<BackupCoordinator>());
         services.AddSingleton(provider => ActivatorUtilities.CreateInstance<UpdateCoordinator>(provider, dataDirectory, updateSettings));
+        services.AddHostedService(provider => provider.GetRequiredService<UpdateCoordinator>());
         services.AddHostedService<StatusPipeServer>();
         var host = builder.Build();
         await host.Services.GetRequiredService<SqliteBackupStateStore>().InitializeAsync();

@@ -12,9 +12,10 @@ namespace DalreTia.Service;
 public sealed record UpdateSettings(string? ManifestAddress = null, string? InstallerAddress = null, string InstallerCommand = "msiexec");
 
 /// <summary>
-/// Checks the update manifest for a newer version and installs it with Windows Installer.
+/// Checks the update manifest for a newer version and installs it with Windows Installer, when asked and,
+/// with automatic updates on, at start and then once a day.
 /// </summary>
-public sealed class UpdateCoordinator {
+public sealed class UpdateCoordinator : BackgroundService {
     private sealed record UpdateManifest(string Version);
     private static readonly string CurrentVersion = typeof(UpdateCoordinator).Assembly.GetName().Version!.ToString(3);
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
@@ -27,6 +28,15 @@ public sealed class UpdateCoordinator {
         manifestAddress = string.IsNullOrWhiteSpace(settings.ManifestAddress) ? UpdateEndpoints.ManifestAddress : settings.ManifestAddress;
         installerAddress = string.IsNullOrWhiteSpace(settings.InstallerAddress) ? UpdateEndpoints.InstallerAddress : settings.InstallerAddress;
         installerCommand = settings.InstallerCommand;
+    }
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken) {
+        try {
+            while (true) {
+                if (GetStatus().AutomaticUpdatesEnabled && (await CheckAsync(false, stoppingToken)).CanInstall)
+                    await InstallAsync(true, stoppingToken);
+                await Task.Delay(TimeSpan.FromDays(1), stoppingToken);
+            }
+        } catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { }
     }
     public UpdateStatus GetStatus() => status with { AutomaticUpdatesEnabled = setup.Saved.Setup?.AutomaticUpdatesEnabled ?? true };
     public async Task<UpdateStatus> CheckAsync(bool userInitiated, CancellationToken cancellationToken) {

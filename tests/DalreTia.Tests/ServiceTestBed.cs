@@ -63,9 +63,10 @@ internal sealed class ServiceTestBed : IAsyncDisposable
     /// <summary>
     /// Saves a setup that backs up the source folder to the simulated drive.
     /// </summary>
-    public async Task<ServiceStatus> SetUpAsync(bool triggerOnDriveConnection = true)
+    public async Task<ServiceStatus> SetUpAsync(bool triggerOnDriveConnection = true, bool automaticUpdatesEnabled = true)
     {
-        var response = await SendAsync(ServiceCommand.SaveSetup, new SetupConfiguration(DriveRoot, [SourceRoot], triggerOnDriveConnection, MinimumAutomaticIntervalHours: 0));
+        var response = await SendAsync(ServiceCommand.SaveSetup, new SetupConfiguration(DriveRoot, [SourceRoot], triggerOnDriveConnection,
+            MinimumAutomaticIntervalHours: 0, AutomaticUpdatesEnabled: automaticUpdatesEnabled));
         Assert.True(response.Success, response.Error);
         return response.Status!;
     }
