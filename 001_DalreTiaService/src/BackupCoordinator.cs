@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -93,7 +94,9 @@ public sealed class BackupCoordinator : BackgroundService {
                     var connected = (await FindDestinationAsync(stoppingToken)).Volume != null;
                     state.Update(status => status with { IsDriveConnected = connected });
                     if (connected && !wasConnected) await TryStartAsync(BackupTriggerReason.DriveArrived, false, stoppingToken);
-                    else if (ScheduleOverdue()) await TryStartAsync(BackupTriggerReason.Schedule, true, stoppingToken);
+                    // On battery, a schedule that requires mains power stays overdue until the power returns.
+                    else if (ScheduleOverdue() && !(setup.Saved.Setup!.ScheduleRequiresMainsPower && OnBatteryPower()))
+                        await TryStartAsync(BackupTriggerReason.Schedule, true, stoppingToken);
                     wasConnected = connected;
                 } catch (Exception exception) when (exception is not OperationCanceledException) {
                     logger.LogWarning(exception, "Checking for an automatic backup failed");
@@ -208,6 +211,26 @@ public sealed class BackupCoordinator : BackgroundService {
         var scheduled = new DateTimeOffset(now.Date + time.ToTimeSpan(), now.Offset);
         return now >= scheduled && !(state.Get().LastBackupStartedUtc >= scheduled);
     }
+    /// <summary>
+    /// True while the computer runs on battery power; with no battery, or no such information, it is on mains power.
+    /// </summary>
+    private static bool OnBatteryPower() {
+        if (OperatingSystem.IsWindows()) return GetSystemPowerStatus(out var power) && power.AcLineStatus == 0;
+        const string powerSupplies = "/sys/class/power_supply";
+        var supplies = Directory.Exists(powerSupplies) ? Directory.GetFileSystemEntries(powerSupplies) : [];
+        static string Read(string supply, string name) {
+            try { return File.ReadAllText(Path.Combine(supply, name)).Trim(); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return ""; }
+        }
+        return supplies.Any(supply => Read(supply, "type") == "Battery" && Read(supply, "status") == "Discharging")
+            && !supplies.Any(supply => Read(supply, "type") == "Mains" && Read(supply, "online") == "1");
+    }
+    private struct SystemPowerStatus {
+        public byte AcLineStatus, BatteryFlag, BatteryLifePercent, SystemStatusFlag;
+        public int BatteryLifeTime, BatteryFullLifeTime;
+    }
+    [DllImport("kernel32.dll")]
+    private static extern bool GetSystemPowerStatus(out SystemPowerStatus status);
     private static BackupProfile CreateProfile(Guid profileId, SetupConfiguration configuration) => new(profileId, "Backup",
         configuration.SourcePaths.Select(path => new BackupSource(SourceId(path), Path.GetFileName(Path.TrimEndingDirectorySeparator(path)),
             path, configuration.OwnerName ?? Environment.UserName)).ToList(),
