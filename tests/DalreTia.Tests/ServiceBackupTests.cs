@@ -41,7 +41,7 @@ public sealed class ServiceBackupTests
         var status = await bed.WaitForStatusAsync(current => !current.IsBusy);
 
         Assert.Equal(("Cancelled", true), (status.LastBackupOutcome, status.SafeToDisconnect));
-        Assert.Empty(Directory.GetFiles(status.BackupBrowsePath, "large.bin", SearchOption.AllDirectories));
+        Assert.Empty(Directory.GetFiles(bed.DriveRoot, "large.bin", SearchOption.AllDirectories));
     }
 
     [Fact]
