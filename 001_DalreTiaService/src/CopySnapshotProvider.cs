@@ -1,6 +1,7 @@
 // Stand-in for Volume Shadow Copy, which these machines lack: a snapshot is a plain copy of the source
 // folder, taken before the backup reads it and deleted when the lease is disposed.
 using DalreTia.Core;
+using DalreTia.Engine;
 
 namespace DalreTia.Service;
 
@@ -47,8 +48,5 @@ public sealed class CopySnapshotProvider : ISnapshotProvider {
         }
     }
     // A copy that can't be deleted now is deleted when the service next starts.
-    private static void Delete(string path) {
-        try { if (Directory.Exists(path)) Directory.Delete(path, true); }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
-    }
+    private static void Delete(string path) => BackupRunner.TryDeleteDirectory(path);
 }

@@ -407,7 +407,7 @@ public sealed partial class BackupRunner : IBackupRunner
     /// Removal is best effort. Locked or protected directories are left behind without failing the
     /// run.
     /// </summary>
-    private static void TryDeleteDirectory(string path)
+    internal static void TryDeleteDirectory(string path)
     {
         try
         {
