@@ -127,7 +127,7 @@ public sealed class StatusPipeServer : BackgroundService {
     private static NamedPipeServerStream CreatePipe() {
         // Pipe ACLs exist only on Windows; elsewhere the pipe is a Unix socket with the same settings.
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream("RENRIDOR.BackupApp.Service", PipeDirection.InOut, 4,
+            return new NamedPipeServerStream("RENRIDOR.BackupApp.Service", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough, 8192, 8192);
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(
@@ -142,7 +142,7 @@ public sealed class StatusPipeServer : BackgroundService {
         security.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
             PipeAccessRights.FullControl, AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create("RENRIDOR.BackupApp.Service", PipeDirection.InOut, 4,
+        return NamedPipeServerStreamAcl.Create("RENRIDOR.BackupApp.Service", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough,
             8192, 8192,
             security);

@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using DalreTia.Shared;
 
 namespace DalreTia.Tests;
@@ -44,5 +45,21 @@ public sealed class ServiceSetupTests
         Assert.Equal((false, "The backup drive is not connected."), (notConnected.Success, notConnected.Error));
         Assert.Equal((false, "Unsupported or incomplete command."), (incomplete.Success, incomplete.Error));
         Assert.Equal((false, "Set up your backup before adding folders."), (beforeSetup.Success, beforeSetup.Error));
+    }
+
+    [Fact]
+    public async Task ARequestIsAnsweredWhileFourOthersAreInProgress()
+    {
+        await using var bed = new ServiceTestBed();
+        await bed.StartAsync();
+        var inProgress = new List<NamedPipeClientStream>();
+        for (var request = 0; request < 4; request++)
+        {
+            inProgress.Add(new NamedPipeClientStream(".", IpcConstants.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous));
+            await inProgress[^1].ConnectAsync(10_000);
+        }
+
+        Assert.True((await bed.SendAsync(ServiceCommand.GetStatus).WaitAsync(TimeSpan.FromSeconds(10))).Success);
+        foreach (var pipe in inProgress) await pipe.DisposeAsync();
     }
 }
