@@ -24,15 +24,19 @@ public sealed class StatusPipeServer : BackgroundService {
     }
     protected override async Task ExecuteAsync(CancellationToken stoppingToken) {
         var activeRequests = new List<Task>();
+        var pipe = CreatePipe();
         try {
             while (!stoppingToken.IsCancellationRequested) {
-                var pipe = CreatePipe();
                 try { await pipe.WaitForConnectionAsync(stoppingToken); }
                 catch { await pipe.DisposeAsync(); throw; }
                 activeRequests.RemoveAll(task => task.IsCompleted);
-                activeRequests.Add(ProcessAsync(pipe, stoppingToken));
+                // The next instance listens before this request can end: on Unix, ending the last instance closes the pipe
+                // and drops a client that connects meanwhile.
+                var connected = pipe; pipe = CreatePipe();
+                activeRequests.Add(ProcessAsync(connected, stoppingToken));
             }
         } catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) {}
+        await pipe.DisposeAsync();
         await Task.WhenAll(activeRequests);
     }
     private async Task ProcessAsync(NamedPipeServerStream pipe, CancellationToken cancellationToken) {

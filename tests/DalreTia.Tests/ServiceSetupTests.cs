@@ -48,10 +48,14 @@ public sealed class ServiceSetupTests
     }
 
     [Fact]
-    public async Task ARequestIsAnsweredWhileFourOthersAreInProgress()
+    public async Task RequestsAreAnsweredOneAfterAnotherAndWhileFourOthersAreInProgress()
     {
         await using var bed = new ServiceTestBed();
         await bed.StartAsync();
+        // A client that polls sends each request as soon as the last is answered.
+        for (var request = 0; request < 1000; request++)
+            Assert.True((await bed.SendAsync(ServiceCommand.GetStatus)).Success);
+
         var inProgress = new List<NamedPipeClientStream>();
         for (var request = 0; request < 4; request++)
         {
