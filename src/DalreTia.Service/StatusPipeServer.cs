@@ -15,11 +15,11 @@ public sealed class StatusPipeServer : BackgroundService {
     };
     private readonly ServiceState state; private readonly SetupCoordinator setup;
     private readonly BackupCoordinator backup; private readonly UpdateCoordinator update;
-    private readonly Microsoft.Extensions.Logging.ILogger<StatusPipeServer> logger;
+    private readonly ILogger<StatusPipeServer> logger;
     public StatusPipeServer(ServiceState serviceState, SetupCoordinator setupCoordinator,
         BackupCoordinator backupCoordinator,
         UpdateCoordinator updateCoordinator,
-        Microsoft.Extensions.Logging.ILogger<StatusPipeServer> logger) {
+        ILogger<StatusPipeServer> logger) {
         state = serviceState; setup = setupCoordinator; backup = backupCoordinator; update = updateCoordinator; this.logger = logger;
     }
     protected override async Task ExecuteAsync(CancellationToken stoppingToken) {
@@ -55,7 +55,7 @@ public sealed class StatusPipeServer : BackgroundService {
         ServiceResponse response;
         try {
             var line = await reader.ReadLineAsync(cancellationToken);
-            if (line == null || line.Length > 131072) throw new InvalidDataException("The request is empty or too large.");
+            if (line == null || line.Length > IpcConstants.MaximumMessageCharacters) throw new InvalidDataException("The request is empty or too large.");
             var request = JsonSerializer.Deserialize<ServiceRequest>(line, JsonOptions) ?? throw new InvalidDataException("The request is empty.");
             correlationId = request.CorrelationId;
             response = request.Command switch {
@@ -131,7 +131,7 @@ public sealed class StatusPipeServer : BackgroundService {
     private static NamedPipeServerStream CreatePipe() {
         // Pipe ACLs exist only on Windows; elsewhere the pipe is a Unix socket with the same settings.
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream("RENRIDOR.BackupApp.Service", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            return new NamedPipeServerStream(IpcConstants.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough, 8192, 8192);
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(
@@ -146,7 +146,7 @@ public sealed class StatusPipeServer : BackgroundService {
         security.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
             PipeAccessRights.FullControl, AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create("RENRIDOR.BackupApp.Service", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+        return NamedPipeServerStreamAcl.Create(IpcConstants.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.WriteThrough,
             8192, 8192,
             security);
