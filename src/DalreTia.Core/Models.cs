@@ -24,10 +24,9 @@ public sealed record BackupProfile(
     public TimeSpan EffectiveMinimumAutomaticInterval => MinimumAutomaticInterval ?? TimeSpan.FromHours(12);
 
     /// <summary>
-    /// Applies the default retention when the profile sets none. The 6442450944-byte value is
-    /// exactly 6 GiB (6 × 1024³).
+    /// Applies the default retention when the profile sets none.
     /// </summary>
-    public RetentionPolicy EffectiveRetention => Retention ?? new RetentionPolicy(30, 8, 6, 20, 6442450944L, 5, 0);
+    public RetentionPolicy EffectiveRetention => Retention ?? new RetentionPolicy();
 }
 
 public sealed record VolumeIdentity(
