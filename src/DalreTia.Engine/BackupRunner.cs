@@ -322,8 +322,8 @@ public sealed partial class BackupRunner : IBackupRunner
         // The first 16 hex digits of the version ID keep names short. They still separate two
         // versions saved in the same second, giving a name such as "Report - yyyy-MM-dd HHmmss [16
         // hex digits].docx".
-        var shortOperationId = versionId.ToString("N")[..16];
-        return Path.Combine(folder, $"{fileName} - {timestamp:yyyy-MM-dd HHmmss} [{shortOperationId}]{extension}");
+        var shortVersionId = versionId.ToString("N")[..16];
+        return Path.Combine(folder, $"{fileName} - {timestamp:yyyy-MM-dd HHmmss} [{shortVersionId}]{extension}");
     }
 
     private sealed record JournalDocument(Guid BackupId, IReadOnlyList<JournalOperation> Operations);

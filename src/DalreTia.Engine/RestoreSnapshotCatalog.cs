@@ -107,7 +107,7 @@ public sealed partial class RestoreSnapshotCatalog
 
     /// <summary>
     /// Maps each source ID seen in any manifest to its folder path relative to the machine root,
-    /// such as "snapshot\name[1a2b3c4d]". IDs with no matching folder are left out.
+    /// such as "alice\Documents [1a2b3c4d]". IDs with no matching folder are left out.
     /// </summary>
     private static Dictionary<Guid, string> FindSourceRoots(
         string machineRoot,
@@ -122,9 +122,9 @@ public sealed partial class RestoreSnapshotCatalog
                 continue;
             }
 
-            foreach (var snapshotPath in Directory.EnumerateDirectories(parent))
+            foreach (var ownerPath in Directory.EnumerateDirectories(parent))
             {
-                foreach (var rootPath in Directory.EnumerateDirectories(snapshotPath))
+                foreach (var rootPath in Directory.EnumerateDirectories(ownerPath))
                 {
                     var name = Path.GetFileName(rootPath);
                     // Uses the last bracket so a folder name that itself contains "[" still yields
@@ -141,7 +141,7 @@ public sealed partial class RestoreSnapshotCatalog
                         continue;
                     }
 
-                    var relative = Path.Combine(Path.GetFileName(snapshotPath), name);
+                    var relative = Path.Combine(Path.GetFileName(ownerPath), name);
                     // The same folder found again under the other parent is allowed; a different
                     // folder with the same eight digits is treated as ambiguous and rejected.
                     if (byHex.TryGetValue(hex, out var existing) && !existing.Equals(relative, StringComparison.OrdinalIgnoreCase))
