@@ -143,8 +143,7 @@ public sealed partial class BackupRunner
             var status = warningCount + errorCount > 0 ? BackupJobStatus.CompletedWithWarnings : BackupJobStatus.Completed;
             var manifest = CreateManifest(request, backupId, startedUtc, status, entries, bytesCopied, warningCount, errorCount, scan.Authoritative, false);
             var manifestPath = await WriteManifestAsync(layout, manifest, cancellationToken);
-            var snapshot = new IndexSnapshot(request.Profile.Id, request.Marker.DestinationId, index);
-            await _stateStore.ReplaceCurrentIndexAsync(snapshot.ProfileId, snapshot.DestinationId, snapshot.Files, cancellationToken);
+            await _stateStore.ReplaceCurrentIndexAsync(request.Profile.Id, request.Marker.DestinationId, index, cancellationToken);
             await _stateStore.RecordJobAsync(manifest, manifestPath, cancellationToken);
             DeleteIfExists(journalPath);
             TryDeleteDirectory(layout.StagingRoot(backupId));

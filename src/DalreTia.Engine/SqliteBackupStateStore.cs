@@ -91,7 +91,7 @@ public sealed class SqliteBackupStateStore : IBackupStateStore
     public async Task ReplaceCurrentIndexAsync(Guid profileId, Guid destinationId, IReadOnlyDictionary<string, FileFingerprint> files, CancellationToken cancellationToken = default)
     {
         await using var connection = await OpenAsync(cancellationToken);
-        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(cancellationToken);
+        await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
         await using (var delete = connection.CreateCommand())
         {
             delete.CommandText = "DELETE FROM current_index WHERE profile_id = $profile AND destination_id = $destination";
