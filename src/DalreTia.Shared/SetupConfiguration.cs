@@ -27,7 +27,7 @@ public sealed record SetupConfiguration(
     int DailyRetentionDays = 30,
     int WeeklyRetentionWeeks = 8,
     int MonthlyRetentionMonths = 6,
-    System.Guid? ExistingMachineId = null,
+    Guid? ExistingMachineId = null,
     string? ExistingMachineName = null,
     int MaximumCopyRetries = 3,
     bool WindowsNotificationsEnabled = true,

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace DalreTia.Shared;
 
@@ -11,24 +12,24 @@ public sealed record DestinationOption(
     bool IsRemovable,
     bool IsSimulated,
     bool IsSystemVolume,
-    System.Guid? ExistingMachineId = null,
+    Guid? ExistingMachineId = null,
     string? ExistingMachineName = null,
-    System.DateTimeOffset? ExistingBackupUtc = null,
+    DateTimeOffset? ExistingBackupUtc = null,
     bool IsRegistered = false,
-    System.DateTimeOffset? RegisteredLastBackupUtc = null,
+    DateTimeOffset? RegisteredLastBackupUtc = null,
     SetupConfiguration? ExistingSettings = null)
 {
     /// <summary>
     /// Short label for picker columns and trust lines: root path, drive label and capacity.
     /// A label that only repeats the root path is shown as "Unnamed drive".
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string PickerDisplayName
     {
         get
         {
             // The root-path match ignores case.
-            var name = string.IsNullOrWhiteSpace(DisplayName) || DisplayName.Trim().Equals(RootPath, System.StringComparison.OrdinalIgnoreCase)
+            var name = string.IsNullOrWhiteSpace(DisplayName) || DisplayName.Trim().Equals(RootPath, StringComparison.OrdinalIgnoreCase)
                 ? "Unnamed drive"
                 : DisplayName.Trim();
             // Binary units: 1024^4 bytes and above shows as TB with one optional decimal, so
