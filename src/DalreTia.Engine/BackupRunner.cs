@@ -328,8 +328,6 @@ public sealed partial class BackupRunner : IBackupRunner
 
     private sealed record JournalDocument(Guid BackupId, IReadOnlyList<JournalOperation> Operations);
 
-    private sealed record IndexSnapshot(Guid ProfileId, Guid DestinationId, IReadOnlyDictionary<string, FileFingerprint> Files);
-
     private static async Task WriteJournalAsync(string path, Guid backupId, IReadOnlyList<JournalOperation> operations, CancellationToken cancellationToken)
     {
         await AtomicJson.WriteAsync(path, new JournalDocument(backupId, operations), JsonOptions, cancellationToken);
